@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace NvmeDoctor
+{
+    // A panel that draws the block-map cells: one solid square per sampled
+    // region, coloured by read speed, with double buffering.
+    class MapPanel : Panel
+    {
+        /// <summary>
+        /// Total is the expected cell count, so the grid holds its final layout while Cells is
+        /// still filling.
+        /// </summary>
+        public int Total;
+        public bool Active;
+        /// <summary>
+        /// Cell value: 0 not read, positive read speed, between -1.5 and 0 slow or retried, -1.5 or
+        /// lower failed.
+        /// </summary>
+        public List<double> Cells = new List<double>();
+
+        public MapPanel()
+        {
+            // Double buffering with all painting in WM_PAINT avoids flicker when the panel is
+            // repainted during a scan.
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            BackColor = Theme.Console;
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.Clear(Theme.Console);
+            int n = Math.Max(Total, Cells.Count);
+            if (n == 0) return;
+
+            // Typical read speed over the whole drive: marks fast and slow regions.
+            var vals = new List<double>();
+            foreach (double v in Cells) if (v > 0) vals.Add(v);
+            vals.Sort();
+            // Median of positive speeds only, so unread and failed cells do not pull it down.
+            double med = vals.Count > 0 ? vals[vals.Count / 2] : 0;
+
+            int avW = Math.Max(10, ClientSize.Width - 8);
+            int avH = Math.Max(10, ClientSize.Height - 8);
+            // size the tiles so the whole drive fits in this area, square cells packed in rows
+            int cell = (int)Math.Max(3, Math.Floor(Math.Sqrt((double)avW * avH / n)));
+            int cols = Math.Max(1, avW / cell);
+
+            using (var bOk = new SolidBrush(Theme.Raised))
+            using (var bGood = new SolidBrush(Theme.Accent))
+            using (var bSlow = new SolidBrush(Theme.Amber))
+            using (var bBad = new SolidBrush(Theme.Red))
+            using (var bRipe = new SolidBrush(Color.FromArgb(60, 150, 230)))
+            using (var penSel = new Pen(Color.White, 2f))
+            using (var penCur = new Pen(Color.FromArgb(190, 225, 255), 2f))
+            using (var penRecent = new Pen(Color.White, 1f))
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    int x = 4 + (i % cols) * cell;
+                    int y = 4 + (i / cols) * cell;
+                    // Rows that would cross the bottom edge are skipped, so at the 3 px minimum
+                    // the tail of a large drive is not drawn.
+                    if (y + cell > avH + 4) break; // no room left in the panel
+                    Brush b = bOk;
+                    int emph = 0; // 1 = slow, 2 = failed, 3 = scan head
+                    if (i < Cells.Count)
+                    {
+                        double v = Cells[i];
+                        if (v == 0) b = bOk;
+                        else if (v <= -1.5) { b = bRipe; emph = 2; }   // failed
+                        else if (v < 0) { b = bBad; emph = 1; }      // slow / retried
+                        else if (med > 0 && v < med * 0.25) b = bSlow; // notably slower than typical read speed
+                        else b = bGood;
+                    }
+                    else if (Active && i == Cells.Count) emph = 3;
+                    g.FillRectangle(b, x, y, cell - 1, cell - 1);
+                    // Outlines are drawn only when cells are at least 5 px, otherwise the border
+                    // would cover the fill.
+                    if (emph > 0 && cell >= 5)
+                        g.DrawRectangle(emph == 2 ? penCur : (emph == 1 ? penSel : penRecent), x, y, cell - 2, cell - 2);
+                }
+            }
+
+        }
+    }
+}

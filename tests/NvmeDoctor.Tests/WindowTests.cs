@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+
+namespace NvmeDoctor.Tests
+{
+    /// <summary>The window's Lite jobs and the read-only scans, on a host with four disks.</summary>
+    [Collection("window")]
+    public class WindowTests : IDisposable
+    {
+        readonly Ui ui = new Ui();
+
+        public WindowTests()
+        {
+            ui.Disk(0, 256L << 20, "model=System NVMe", "bus=17", "system=1");
+            ui.Disk(1, 2L << 30, "model=Kingston NV2", "bus=17", "vid=0x2646", "serial=NV2S001", "firmware=S7H0",
+                "temp=308", "spare=100", "spare_thres=10", "used=2", "hours=120");
+            ui.Disk(2, 1L << 30, "model=Crucial MX500", "bus=11", "smart=5:100:100:12,9:98:98:1234");
+            ui.Disk(3, 1L << 30, "model=USB Bridge", "bus=7", "rc.Wear=5", "rc.Temperature=40", "rc.PowerOnHours=77", "rc.ReadErrorsTotal=0");
+        }
+
+        public void Dispose() { ui.Dispose(); }
+
+        [Fact]
+        public void StartListsDisksReadsHealthAndSeesANewDisk()
+        {
+            ui.Open();
+            Assert.Contains("Found 4 disk(s), 3 card(s)", ui.Log);
+            Assert.Equal("Protected", ui.Cell(0, 4));
+            Assert.Equal("Ready", ui.Cell(1, 4));
+            Assert.Equal("98% OK", ui.Cell(1, 5));
+            Assert.Equal("30% BAD", ui.Cell(2, 5));
+
+            ui.Disk(4, 1L << 30, "model=New Card", "bus=7");
+            ui.Call("AutoTick", null, EventArgs.Empty);
+            Assert.Equal("New Card", ui.Cell(4, 1));
+        }
+
+        [Fact]
+        public void CardInfoWarnsOfAFalseIdentityAndSize()
+        {
+            ui.Disk(5, 1L << 30, "model=Samsung 990 PRO", "bus=17", "vid=0x1987", "nsbytes=2000000000000");
+            ui.Open();
+            ui.Select(5);
+            int start = ui.Log.Length;
+            ui.Click("bInfo");
+            string log = ui.Wait(start);
+            Assert.Contains("Vendor ID:    0x1987", log);
+            Assert.Contains("!! Model says Samsung but vendor ID is not Samsung", log);
+            Assert.Contains("!! Windows size (1 GB) differs from the drive's own report", log);
+            Assert.Equal("IDENTITY WARNING - see log", ui.Cell(5, 7));
+        }
+
+        [Fact]
+        public void HealthCheckReadsNvmeSataAndUsbCards()
+        {
+            ui.Open();
+            ui.Select(1, 2, 3);
+            int start = ui.Log.Length;
+            ui.Click("bHealth");
+            string log = ui.Wait(start);
+            Assert.Contains("[98% OK]", log);
+            Assert.Contains("Temp 35 C", log);
+            Assert.Contains("Reallocated sectors 12", log);
+            Assert.Contains("=> Software cannot repair this; replace the card.", log);
+            Assert.Contains("Wear 5%  |  Temp 40 C  |  Power-on 77 h  |  Read errors 0", log);
+            Assert.Equal("95% OK", ui.Cell(3, 5));
+        }
+
+        [Fact]
+        public void QuickScanIsCleanAndFillsTheMapAndTheTaskReportIsWritten()
+        {
+            ui.Open();
+            ui.Select(1);
+            int start = ui.Log.Length;
+            MainForm.Quiet = false;   // the task report and the completed box belong to a normal run
+            try
+            {
+                ui.Answer(DialogResult.OK);
+                ui.Click("bQuick");
+                string log = ui.Wait(start);
+                Assert.Contains("Surface clean and uniform.", log);
+                Assert.Equal("CLEAN", ui.Cell(1, 6));
+                Assert.Equal(2, ui.On(delegate { return ((MapPanel)ui.Field("map")).Cells.Count; }));
+                string report = Regex.Match(log, "Report saved: (.*)").Groups[1].Value;
+                Assert.Contains("Task:      Quick scan", File.ReadAllText(report));
+                File.Delete(report);
+            }
+            finally { MainForm.Quiet = true; }
+        }
+
+        [Fact]
+        public void LiteRefusesTwoCardsAtOnceAndProJobs()
+        {
+            ui.Open();
+            ui.Select(1, 2);
+            int start = ui.Log.Length;
+            ui.Click("bQuick");
+            ui.Click("bFull");
+            ui.Click("bDiag");
+            Assert.False(ui.On(delegate { return ((System.ComponentModel.BackgroundWorker)ui.Field("worker")).IsBusy; }));
+            Assert.Equal("", ui.Log.Substring(start));
+        }
+
+        [Fact]
+        public void FullScanOfACardWithoutImageIsUnreadableAndTestAllCoversEveryCard()
+        {
+            ui.Open();
+            File.Delete(ui.Img(3));
+            Assert.Contains("Cannot read the card", ui.Run(Mode.Full, 3));
+            Assert.Equal("UNREADABLE", ui.Cell(3, 6));
+
+            string log = ui.Run(Mode.All, 1, delegate (WorkArgs a) { a.Disks.Add(2); a.Disks.Add(3); });
+            Assert.Contains("--- Disk 1: Kingston NV2", log);
+            Assert.Contains("--- Disk 2: Crucial MX500", log);
+            Assert.Contains("--- Disk 3: USB Bridge", log);
+            Assert.DoesNotContain("--- Disk 0", log);
+            Assert.Equal("CLEAN", ui.Cell(2, 6));
+            Assert.Equal("30% BAD", ui.Cell(2, 5));
+        }
+
+        [Fact]
+        public void StopEndsALongFullScan()
+        {
+            ui.Disk(6, 512L << 30, "model=Big Card", "bus=17");
+            ui.Open();
+            int start = ui.Begin(Mode.Full, 6);
+            Ui.Until(delegate { return ui.On(delegate { return ((MapPanel)ui.Field("map")).Cells.Count; }) > 0; });
+            ui.Click("bStop");
+            string log = ui.Wait(start);
+            Assert.Contains("Stopped.", log);
+            Assert.Contains("Full scan stopped after", log);
+            Assert.Equal("stopped", ui.Cell(6, 6));
+        }
+    }
+}

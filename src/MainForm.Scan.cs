@@ -646,8 +646,9 @@ namespace NvmeDoctor
                 string src = L + ":\\";
                 string dst = Path.Combine(a.BackupDest, "Card" + d.Number + "_" + L);
                 Log("Backing up " + src + " -> " + dst + " ...", Color.Black);
+                // The root's backslash is doubled, or it would escape the closing quote.
                 var psi = new ProcessStartInfo("robocopy.exe",
-                    "\"" + src + "\" \"" + dst + "\" /E /COPY:DAT /R:1 /W:1 /XJ /NP /NFL /NDL /XD \"System Volume Information\" \"$RECYCLE.BIN\"");
+                    "\"" + src + "\\\" \"" + dst + "\" /E /COPY:DAT /R:1 /W:1 /XJ /NP /NFL /NDL /XD \"System Volume Information\" \"$RECYCLE.BIN\"");
                 psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
                 using (var p = Process.Start(psi))
                 {

@@ -141,19 +141,21 @@ namespace NvmeDoctor.Tests
             return Log.Substring(start);
         }
 
-        /// <summary>Answers the next message box (or any other modal dialog of that type) with r.</summary>
-        public void Answer(DialogResult r, string type = "MessageBox")
+        /// <summary>Answers the next message box (or other modal dialog of that type) with r; the result tells whether it came.</summary>
+        public Func<bool> Answer(DialogResult r, string type = "MessageBox")
         {
+            bool done = false;
             On(delegate
             {
                 var t = new System.Windows.Forms.Timer { Interval = 200 };
                 t.Tick += delegate
                 {
                     foreach (Form f in Application.OpenForms)
-                        if (f.GetType().FullName.Contains(type) && f.Visible) { t.Stop(); f.DialogResult = r; return; }
+                        if (f.GetType().FullName.Contains(type) && f.Visible) { t.Stop(); f.DialogResult = r; done = true; return; }
                 };
                 t.Start();
             });
+            return delegate { return done; };
         }
 
         public static void Until(Func<bool> ok, int seconds = 120)

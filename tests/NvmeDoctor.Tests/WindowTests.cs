@@ -78,9 +78,10 @@ namespace NvmeDoctor.Tests
             MainForm.Quiet = false;   // the task report and the completed box belong to a normal run
             try
             {
-                ui.Answer(DialogResult.OK);
+                var shown = ui.Answer(DialogResult.OK);
                 ui.Click("bQuick");
                 string log = ui.Wait(start);
+                Ui.Until(shown);
                 Assert.Contains("Surface clean and uniform.", log);
                 Assert.Equal("CLEAN", ui.Cell(1, 6));
                 Assert.Equal(2, ui.On(delegate { return ((MapPanel)ui.Field("map")).Cells.Count; }));
@@ -119,6 +120,24 @@ namespace NvmeDoctor.Tests
             Assert.DoesNotContain("--- Disk 0", log);
             Assert.Equal("CLEAN", ui.Cell(2, 6));
             Assert.Equal("30% BAD", ui.Cell(2, 5));
+        }
+
+        [Fact]
+        public void FaultLocatorOnTheSataCardReportsTheFlashInItsWindow()
+        {
+            ui.Open();
+            MainForm.Quiet = false;   // the report window opens only in a normal run
+            try
+            {
+                var shown = ui.Answer(DialogResult.OK, "FaultLocatorDialog");
+                string log = ui.Run(Mode.Locate, 2);
+                Ui.Until(shown);
+                Assert.Contains("5. Flash memory: FAULT", log);
+                Assert.Contains("Reallocated sectors: 12", log);
+                Assert.Equal("Flash memory", ui.Cell(2, 7));
+                File.Delete(Regex.Match(log, "Report saved: (.*)").Groups[1].Value);
+            }
+            finally { MainForm.Quiet = true; }
         }
 
         [Fact]

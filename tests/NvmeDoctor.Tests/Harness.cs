@@ -27,6 +27,12 @@ namespace NvmeDoctor.Tests
         {
             if (pump == null)
             {
+                // Under Mono without a sound device each finished task's system sound holds a pool
+                // thread for good, which soon starves the health reads and the worker; ALSA's null
+                // device takes the sound instead.
+                string alsa = Path.Combine(Path.GetTempPath(), "nvd-alsa-null.conf");
+                File.WriteAllText(alsa, "pcm.!default { type null }\n");
+                Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", alsa);
                 var ready = new ManualResetEvent(false);
                 var t = new Thread(delegate ()
                 {

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -138,6 +140,59 @@ namespace NvmeDoctor.Tests
                 File.Delete(Regex.Match(log, "Report saved: (.*)").Groups[1].Value);
             }
             finally { MainForm.Quiet = true; }
+        }
+
+        static void Raise(Control c, string evt)
+        {
+            typeof(Control).GetMethod("On" + evt, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        static Control Find(Control root, string text)
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c.Text == text) return c;
+                var inner = Find(c, text);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void ActivationRefusesBadKeysAndStaysLiteAndTheSupportWindowOpens()
+        {
+            ui.Open();
+            var seen = new List<string>();
+            ui.On(delegate
+            {
+                var t = new Timer { Interval = 200 };
+                t.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms)
+                        if (f is ActivationDialog && f.Visible)
+                        {
+                            Func<string, Control> c = delegate (string n) { return (Control)typeof(ActivationDialog).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); };
+                            c("keyBox").Text = seen.Count == 0 ? "not a key" : "NVD1.AAAA.AAAA";
+                            ((Button)Find(f, "Activate")).PerformClick();
+                            seen.Add(c("idBox").Text + " " + c("result").Text);
+                            f.Close();
+                            if (seen.Count == 2) t.Stop();
+                            return;
+                        }
+                };
+                t.Start();
+            });
+            ui.On(delegate { Raise((Control)ui.Field("licChip"), "Click"); });
+            ui.Click("bAct");
+            string id = LicenseCore.GetMachineId();
+            Assert.Equal(id + " This is not a valid NVMe Doctor license key.", seen[0]);
+            Assert.Equal(id + " The license key is not genuine (signature check failed).", seen[1]);
+            Assert.StartsWith("LITE", ui.On(delegate { return ((Label)ui.Field("licChip")).Text; }));
+            Assert.True(ui.On(delegate { return ((UiButton)ui.Field("bFormat")).Locked; }));
+
+            var shown = ui.Answer(DialogResult.Cancel, "SupportDialog");
+            ui.On(delegate { Raise(Find(ui.Form, "WhatsApp support (QR)"), "Click"); });
+            Assert.True(shown());
         }
 
         [Fact]

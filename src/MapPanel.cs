@@ -47,6 +47,9 @@ namespace NvmeDoctor
             int avH = Math.Max(10, ClientSize.Height - 8);
             // size the tiles so the whole drive fits in this area, square cells packed in rows
             int cell = (int)Math.Max(3, Math.Floor(Math.Sqrt((double)avW * avH / n)));
+            // The square-root estimate ignores the part-filled last column and row; shrink until
+            // the rows really fit.
+            while (cell > 3 && (n + avW / cell - 1) / (avW / cell) * cell > avH) cell--;
             int cols = Math.Max(1, avW / cell);
 
             using (var bOk = new SolidBrush(Theme.Raised))

@@ -184,7 +184,7 @@ namespace NvmeDoctor.Tests
             });
             ui.On(delegate { Raise((Control)ui.Field("licChip"), "Click"); });
             ui.Click("bAct");
-            string id = LicenseCore.GetMachineId();
+            string id = AppLicense.MachineId;
             Assert.Equal(id + " This is not a valid NVMe Doctor license key.", seen[0]);
             Assert.Equal(id + " The license key is not genuine (signature check failed).", seen[1]);
             Assert.StartsWith("LITE", ui.On(delegate { return ((Label)ui.Field("licChip")).Text; }));

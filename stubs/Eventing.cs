@@ -55,9 +55,7 @@ namespace System.Diagnostics.Eventing.Reader
             var t = Regex.Match(text, @"timediff\(@SystemTime\)\s*<=\s*(\d+)");
             double maxMs = t.Success ? double.Parse(t.Groups[1].Value, CultureInfo.InvariantCulture) : double.MaxValue;
 
-            string host = Environment.GetEnvironmentVariable("STANDIN_HOST");
-            if (string.IsNullOrEmpty(host)) host = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", "standin-host");
-            string file = Path.Combine(host, "events.log");
+            string file = Path.Combine(NvmeDoctor.StandinHost.Dir, "events.log");
             if (!File.Exists(file)) return;
             DateTime now = DateTime.Now;
             foreach (string line in File.ReadAllLines(file))

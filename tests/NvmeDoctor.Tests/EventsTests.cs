@@ -30,9 +30,7 @@ namespace NvmeDoctor.Tests
                 Ev(48, "disk", 7, 2, 1), Ev(1, "ntfs", 55, 2, 1) });
             ui.Open();
             ui.On(delegate { ((ComboBox)ui.Field("cbPeriod")).SelectedIndex = 2; });
-            int start = ui.Log.Length;
-            ui.Click("bEvents");
-            string log = ui.Wait(start);
+            string log = ui.Press("bEvents");
 
             Assert.Contains("Disk events: Last 24 hours", log);
             int vanished = log.IndexOf("1x  Disk 1 (Card A) - drive vanished (surprise removed)");
@@ -44,7 +42,7 @@ namespace NvmeDoctor.Tests
             Assert.DoesNotContain("ntfs", log);
 
             File.AppendAllText(Path.Combine(ui.Host, "events.log"), Ev(0, "disk", 11, 2, 1) + "\n");
-            start = ui.Log.Length;
+            int start = ui.Log.Length;
             ui.Call("AutoTick", null, EventArgs.Empty);
             Ui.Until(delegate { return ui.Log.Substring(start).Contains("1x  Disk 1 (Card A) - controller error"); });
             Assert.Contains("LIVE ALERT", ui.Log.Substring(start));

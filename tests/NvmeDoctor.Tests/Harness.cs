@@ -118,6 +118,14 @@ namespace NvmeDoctor.Tests
 
         public void Click(string button) { On(delegate { ((Button)Field(button)).PerformClick(); }); }
 
+        /// <summary>Clicks a button that starts a task and returns the log that the task wrote.</summary>
+        public string Press(string button)
+        {
+            int start = Log.Length;
+            Click(button);
+            return Wait(start);
+        }
+
         /// <summary>Hands a job to the worker as its button does after the licence check, and waits for it.</summary>
         public string Run(Mode mode, int disk, Action<WorkArgs> set = null) { return Wait(Begin(mode, disk, set)); }
 

@@ -46,9 +46,7 @@ namespace NvmeDoctor.Tests
             ui.Disk(5, 1L << 30, "model=Samsung 990 PRO", "bus=17", "vid=0x1987", "nsbytes=2000000000000");
             ui.Open();
             ui.Select(5);
-            int start = ui.Log.Length;
-            ui.Click("bInfo");
-            string log = ui.Wait(start);
+            string log = ui.Press("bInfo");
             Assert.Contains("Vendor ID:    0x1987", log);
             Assert.Contains("!! Model says Samsung but vendor ID is not Samsung", log);
             Assert.Contains("!! Windows size (1 GB) differs from the drive's own report", log);
@@ -60,9 +58,7 @@ namespace NvmeDoctor.Tests
         {
             ui.Open();
             ui.Select(1, 2, 3);
-            int start = ui.Log.Length;
-            ui.Click("bHealth");
-            string log = ui.Wait(start);
+            string log = ui.Press("bHealth");
             Assert.Contains("[98% OK]", log);
             Assert.Contains("Temp 35 C", log);
             Assert.Contains("Reallocated sectors 12", log);
@@ -76,13 +72,11 @@ namespace NvmeDoctor.Tests
         {
             ui.Open();
             ui.Select(1);
-            int start = ui.Log.Length;
             MainForm.Quiet = false;   // the task report and the completed box belong to a normal run
             try
             {
                 var shown = ui.Answer(DialogResult.OK);
-                ui.Click("bQuick");
-                string log = ui.Wait(start);
+                string log = ui.Press("bQuick");
                 Ui.Until(shown);
                 Assert.Contains("Surface clean and uniform.", log);
                 Assert.Equal("CLEAN", ui.Cell(1, 6));

@@ -335,7 +335,7 @@ class FsRecoverer {
     // ================= exFAT =================
     class ExCtx {
         public long Vol, HeapOff, ClusterBytes, Clusters, FatOff;
-        public byte[] Fat;
+        public byte[] Fat, Bitmap;
         public string Tag;
         public HashSet<long> Seen = new HashSet<long>();
     }
@@ -400,6 +400,8 @@ class FsRecoverer {
             if (cancelled()) return;
             int ty = b[i];
             if (ty == 0x00) return;
+            // The root's Allocation Bitmap entry (0x81) locates the map of clusters in use.
+            if (ty == 0x81 && depth == 0 && c.Bitmap == null) { c.Bitmap = ReadBig(c.HeapOff + (U32(b, i + 20) - 2) * c.ClusterBytes, U64(b, i + 24), 512L * 1024 * 1024); continue; }
             // 0x85 is an in-use File entry; 0x05 is the same entry with the in-use bit cleared
             // after deletion. Other types are skipped.
             if (ty != 0x85 && ty != 0x05) continue;
@@ -439,11 +441,11 @@ class FsRecoverer {
             // A zero-size file has no clusters, so an empty file is still written instead of being
             // counted as skipped.
             if (fileChain.Count == 0) { if (size == 0) WriteRuns(new List<long[]>(), 0, OutPath(c.Tag, del, path, name, start)); else Skipped++; continue; }
-            // Contiguous (NoFatChain) files have no FAT entries, so their clusters cannot be
-            // checked for reuse.
-            if (del && !noChain) {
+            // Deletion clears the file's Allocation Bitmap bits but may leave its FAT chain in place,
+            // so only the bitmap tells: a cluster set in it again belongs to something else.
+            if (del && c.Bitmap != null) {
                 bool allFree = true;
-                foreach (long cl in fileChain) if (cl * 4 + 4 <= c.Fat.Length && U32(c.Fat, (int)(cl * 4)) != 0) { allFree = false; break; }
+                foreach (long cl in fileChain) if ((cl - 2) / 8 < c.Bitmap.Length && ((c.Bitmap[(cl - 2) / 8] >> (int)((cl - 2) & 7)) & 1) != 0) { allFree = false; break; }
                 if (!allFree) { Overwritten++; continue; }
             }
             List<long[]> runs = new List<long[]>();

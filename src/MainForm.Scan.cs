@@ -592,17 +592,21 @@ namespace NvmeDoctor
                                 Log("Destination drive is full - stopping. Free space and run again.", bad);
                                 stop = true; break;
                             }
-                            counts.TryGetValue(ext, out int c); counts[ext] = c + 1;
-                            found++;
                             string sub = Path.Combine(dest, kind);
                             System.IO.Directory.CreateDirectory(sub);
-                            string outPath = Path.Combine(sub, "recovered_" + found.ToString("00000") + "." + ext);
-                            try { raw.CopyOut(off, len, outPath); }
+                            string outPath = Path.Combine(sub, "recovered_" + (found + 1).ToString("00000") + "." + ext);
+                            try
+                            {
+                                raw.CopyOut(off, len, outPath);
+                                // Counted only once saved, so the summary tells the files really written.
+                                counts.TryGetValue(ext, out int c); counts[ext] = c + 1;
+                                found++;
+                                if (found % 25 == 0) Log("  " + found + " files recovered so far ...", Color.DimGray);
+                            }
                             catch (Exception ex) { Log("  could not save a " + ext + ": " + ex.Message, bad); }
                             // Length rounded up to whole sectors: 5000 bytes moves the skip to off
                             // + 5120.
                             nextFree = off + ((len + 511) & ~511L);
-                            if (found % 25 == 0) Log("  " + found + " files recovered so far ...", Color.DimGray);
                         }
                         // The position moves by what was read; a short read means the next window
                         // starts right after it.

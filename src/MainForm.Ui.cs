@@ -286,8 +286,10 @@ namespace NvmeDoctor
         {
             try
             {
+                // A bitmap read from a stream needs that stream for as long as it lives, so a copy
+                // is returned.
                 using (var s = typeof(MainForm).Assembly.GetManifestResourceStream(name))
-                    if (s != null) return new Bitmap(s);
+                    if (s != null) using (var img = Image.FromStream(s)) return new Bitmap(img);
             }
             catch { }
             return null;

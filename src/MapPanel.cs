@@ -16,8 +16,8 @@ namespace NvmeDoctor
         public int Total;
         public bool Active;
         /// <summary>
-        /// Cell value: 0 not read, positive read speed, between -1.5 and 0 slow or retried, -1.5 or
-        /// lower failed.
+        /// Cell value: 0 not read, positive read or write speed, -1 a problem area (read or write
+        /// error), -2 a problem area rewritten that the final scan rechecks.
         /// </summary>
         public List<double> Cells = new List<double>();
 
@@ -69,13 +69,13 @@ namespace NvmeDoctor
                     // the tail of a large drive is not drawn.
                     if (y + cell > avH + 4) break; // no room left in the panel
                     Brush b = bOk;
-                    int emph = 0; // 1 = slow, 2 = failed, 3 = scan head
+                    int emph = 0; // 1 = problem, 2 = rewritten, 3 = scan head
                     if (i < Cells.Count)
                     {
                         double v = Cells[i];
                         if (v == 0) b = bOk;
-                        else if (v <= -1.5) { b = bRipe; emph = 2; }   // failed
-                        else if (v < 0) { b = bBad; emph = 1; }      // slow / retried
+                        else if (v <= -1.5) { b = bRipe; emph = 2; }   // rewritten, recheck
+                        else if (v < 0) { b = bBad; emph = 1; }      // problem area
                         else if (med > 0 && v < med * 0.25) b = bSlow; // notably slower than typical read speed
                         else b = bGood;
                     }

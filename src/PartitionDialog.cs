@@ -19,7 +19,7 @@ internal class PartitionDialog : Form {
     ComboBox fsBox, styleBox;
     Label info;
     UiButton bCreate, bDelete, bClose;
-    bool raw;  long freeMb;
+    bool raw;  long freeMb;  string style;
     public PartitionDialog(DiskItem d) {
         disk=d; Text="Partition Manager - Disk "+d.Number;
         StartPosition=FormStartPosition.CenterParent; FormBorderStyle=FormBorderStyle.FixedDialog;
@@ -102,8 +102,9 @@ internal class PartitionDialog : Form {
                     long num=Storage.L(p,"PartitionNumber");
                     long letter=Storage.L(p,"DriveLetter");
                     long size=Storage.L(p,"Size");
-                    used += Math.Max(0,size);
                     string type=PartType(p);
+                    // An extended partition only holds the logical ones, which are counted themselves.
+                    if (type!="Extended") used += Math.Max(0,size);
                     string lett=(letter>0) ? ((char)letter)+":" : "-";
                     string fs="";
                     if (letter>0) fs=FsOf(((char)letter).ToString());
@@ -130,9 +131,9 @@ internal class PartitionDialog : Form {
             if (ex2>0) { used=ex2; n=lv.Items.Count; }
         }
 
-        string style=Storage.PartStyle(disk.Number);
-        // A disk with no partitions is also treated as raw, so the next create runs "convert" with
-        // the chosen style.
+        style=Storage.PartStyle(disk.Number);
+        // A disk with no partitions is also treated as raw, so the next create runs "convert" when
+        // the chosen style differs.
         raw=(style=="RAW/none") || n==0;
         // Keeps 2 MB in reserve for alignment and metadata and clamps at zero. Example: a
         // 512,110,190,592-byte disk with 104,857,600 bytes used gives 488,281 - 2 = 488,279 MB.
@@ -174,7 +175,8 @@ internal class PartitionDialog : Form {
                 if (!m.Success) continue;
                 int num=int.Parse(m.Groups[1].Value);
                 long size=ToBytes(m.Groups[3].Value, m.Groups[4].Value);
-                used+=size;
+                // An extended partition only holds the logical ones, which are counted themselves.
+                if (!m.Groups[2].Value.Trim().Equals("Extended",StringComparison.OrdinalIgnoreCase)) used+=size;
                 nums.Add(num);
                 var it=new ListViewItem(num.ToString());
                 it.UseItemStyleForSubItems=false;
@@ -331,9 +333,9 @@ internal class PartitionDialog : Form {
         // online.
         s.AppendLine("attributes disk clear readonly noerr");
         s.AppendLine("online disk noerr");
-        // Converting the partition style is done only on a disk seen as raw; on a partitioned disk
-        // it would fail.
-        if (raw) s.AppendLine("convert "+styleBox.SelectedItem.ToString().ToLowerInvariant());
+        // Converting the partition style is done only on a disk seen as raw, and not to the style it
+        // has: diskpart refuses both a partitioned disk and a same-style convert.
+        if (raw && style!=styleBox.SelectedItem.ToString()) s.AppendLine("convert "+styleBox.SelectedItem.ToString().ToLowerInvariant());
         s.AppendLine("create partition primary"+(sizeMb>0 ? " size="+sizeMb : ""));
         s.AppendLine("format fs="+fs.ToLowerInvariant()+" label=\""+lab+"\" quick");
         s.AppendLine("assign");

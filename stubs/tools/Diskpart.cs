@@ -232,7 +232,9 @@ namespace NvmeDoctor
         static void Convert(bool gpt)
         {
             Writable();
-            if (Parts().Count > 0) throw new Fail(Vds + "The specified disk is not convertible. CDROMs and DVDs\nare examples of disks that are not convertible.");
+            int st; bool used = H.Partitions(disk, out st).Count > 0;
+            // Like diskpart, a disk that holds partitions or already has the asked style is not convertible.
+            if (used || st == (gpt ? 2 : 1)) throw new Fail(Vds + "The specified disk is not convertible. CDROMs and DVDs\nare examples of disks that are not convertible.");
             using (var s = Open()) NewTable(s, gpt);
             Console.WriteLine("DiskPart successfully converted the selected disk to " + (gpt ? "GPT" : "MBR") + " format.");
         }

@@ -98,6 +98,10 @@ namespace NvmeDoctor.Tests
                 Assert.True(asked());
                 Assert.Equal(0, rows());
                 Assert.Null(Wmi("SELECT * FROM MSFT_Partition WHERE DiskNumber=1", "Size"));
+
+                // The card is GPT and empty now: a create with the same style needs no convert.
+                ui.On(delegate { ((TextBox)f("sizeBox")).Text = "0"; ((Button)f("bCreate")).PerformClick(); });
+                Assert.Equal(1, rows());
             }
             finally { ui.On(delegate { dlg.Close(); }); }
         }

@@ -57,12 +57,12 @@ namespace NvmeDoctor.Tests
             Directory.Delete(Out, true);
         }
 
-        /// <summary>Smart Recover saves these files from volume 1 (fs at mb MB) and counts one as overwritten.</summary>
-        void Smart(string fs, int mb, bool delOnly, params object[] files)
+        /// <summary>Smart Recover saves these files from volume 1 (fs at mb MB) and counts over as overwritten.</summary>
+        void Smart(string fs, int mb, bool delOnly, int over, params object[] files)
         {
             string log = Run(Mode.FsRecover, delOnly);
             Assert.Contains("Found " + fs + " volume at " + mb + " MB -> Volume1_" + fs, log);
-            Assert.Contains("Saved: " + files.Length / 2 + "   Overwritten (data gone): 1   Skipped (compressed/encrypted/complex): 0   Failed: 0", log);
+            Assert.Contains("Saved: " + files.Length / 2 + "   Overwritten (data gone): " + over + "   Skipped (compressed/encrypted/complex): 0   Failed: 0", log);
             Expect("Volume1_" + fs, files);
         }
 
@@ -137,8 +137,8 @@ namespace NvmeDoctor.Tests
             Put(ui.Img(1), (1 << 20) + 512 + 492, new byte[] { 255, 255, 255, 255 });
             Sh("mcopy -i $I in/new '::/Docs/new copy.bin'; mdeltree -i $I ::/Trip", "new", nb);
 
-            Smart("FAT32", 1, false, "existing/Docs/keep me.txt", keep, "existing/Docs/new copy.bin", nb, "deleted/Trip/beach day.jpg", beach);
-            Smart("FAT32", 1, true, "deleted/Trip/beach day.jpg", beach);
+            Smart("FAT32", 1, false, 1, "existing/Docs/keep me.txt", keep, "existing/Docs/new copy.bin", nb, "deleted/Trip/beach day.jpg", beach);
+            Smart("FAT32", 1, true, 1, "deleted/Trip/beach day.jpg", beach);
         }
 
         /// <summary>An exFAT entry set: 0x85 file, 0xC0 stream, 0xC1 names; in-use bits cleared when deleted.</summary>
@@ -161,7 +161,7 @@ namespace NvmeDoctor.Tests
         {
             ui.Disk(1, 32L << 20, "model=exFAT Card", "bus=7");
             Sh("mkfs.exfat disk1.img");
-            byte[] d = File.ReadAllBytes(ui.Img(1)), photo = Noise(5000), draft = Noise(3000), nb = Noise(6000);
+            byte[] d = File.ReadAllBytes(ui.Img(1)), photo = Noise(5000), draft = Noise(3000), nb = Noise(6000), kept = Noise(6000);
             int cb = 1 << (d[108] + d[109]), heap = I32(d, 88) << d[108], fat = I32(d, 80) << d[108], bitmap = 0;
             Func<int, int> at = c => heap + (c - 2) * cb;
             int root = at(I32(d, 96)), cam = at(10);
@@ -172,11 +172,16 @@ namespace NvmeDoctor.Tests
             ExEntry(d, ref root, true, false, "old draft.txt", 13, draft.Length, false);
             ExEntry(d, ref root, true, false, "lost.bin", 14, nb.Length, true);   // its FAT chain now belongs to new.bin
             ExEntry(d, ref root, false, false, "new.bin", 14, nb.Length, true);
+            // Deleted as Windows deletes: its FAT chain stays, only the bitmap lets its clusters go.
+            ExEntry(d, ref root, true, false, "kept chain.bin", 16, kept.Length, true);
+            ExEntry(d, ref root, true, false, "old clip.bin", 11, photo.Length, false);   // contiguous; the photo took its clusters
             BitConverter.GetBytes(15).CopyTo(d, fat + 14 * 4); BitConverter.GetBytes(-1).CopyTo(d, fat + 15 * 4);
-            photo.CopyTo(d, at(11)); draft.CopyTo(d, at(13)); nb.CopyTo(d, at(14));
+            BitConverter.GetBytes(17).CopyTo(d, fat + 16 * 4); BitConverter.GetBytes(-1).CopyTo(d, fat + 17 * 4);
+            photo.CopyTo(d, at(11)); draft.CopyTo(d, at(13)); nb.CopyTo(d, at(14)); kept.CopyTo(d, at(16));
             File.WriteAllBytes(ui.Img(1), d);
 
-            Smart("EXFAT", 0, false, "existing/Camera/IMG_0001 from the trip.jpg", photo, "existing/new.bin", nb, "deleted/old draft.txt", draft);
+            Smart("EXFAT", 0, false, 2, "existing/Camera/IMG_0001 from the trip.jpg", photo, "existing/new.bin", nb, "deleted/old draft.txt", draft,
+                "deleted/kept chain.bin", kept);
         }
 
         /// <summary>Deletes an NTFS file as Windows does: clears its record's in-use flag and its clusters in $Bitmap.</summary>
@@ -213,7 +218,7 @@ namespace NvmeDoctor.Tests
             Sh("ntfscp disk1.img in/new new.bin", "new", nb);   // takes the clusters gone.bin freed
             NtfsDelete("old report.bin");
 
-            Smart("NTFS", 0, false, "existing/read me.txt", readme, "existing/new.bin", nb, "deleted/old report.bin", report);
+            Smart("NTFS", 0, false, 1, "existing/read me.txt", readme, "existing/new.bin", nb, "deleted/old report.bin", report);
         }
     }
 }

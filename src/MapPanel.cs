@@ -52,14 +52,14 @@ namespace NvmeDoctor
             while (cell > 3 && (n + avW / cell - 1) / (avW / cell) * cell > avH) cell--;
             int cols = Math.Max(1, avW / cell);
 
-            using (var bOk = new SolidBrush(Theme.Raised))
+            using (var bPending = new SolidBrush(Theme.Raised))
             using (var bGood = new SolidBrush(Theme.Accent))
             using (var bSlow = new SolidBrush(Theme.Amber))
             using (var bBad = new SolidBrush(Theme.Red))
-            using (var bRipe = new SolidBrush(Color.FromArgb(60, 150, 230)))
-            using (var penSel = new Pen(Color.White, 2f))
-            using (var penCur = new Pen(Color.FromArgb(190, 225, 255), 2f))
-            using (var penRecent = new Pen(Color.White, 1f))
+            using (var bRewritten = new SolidBrush(Color.FromArgb(60, 150, 230)))
+            using (var penProblem = new Pen(Color.White, 2f))
+            using (var penRewritten = new Pen(Color.FromArgb(190, 225, 255), 2f))
+            using (var penHead = new Pen(Color.White, 1f))
             {
                 for (int i = 0; i < n; i++)
                 {
@@ -68,13 +68,13 @@ namespace NvmeDoctor
                     // Rows that would cross the bottom edge are skipped, so at the 3 px minimum
                     // the tail of a large drive is not drawn.
                     if (y + cell > avH + 4) break; // no room left in the panel
-                    Brush b = bOk;
+                    Brush b = bPending;
                     int emph = 0; // 1 = problem, 2 = rewritten, 3 = scan head
                     if (i < Cells.Count)
                     {
                         double v = Cells[i];
-                        if (v == 0) b = bOk;
-                        else if (v <= -1.5) { b = bRipe; emph = 2; }   // rewritten, recheck
+                        if (v == 0) b = bPending;
+                        else if (v <= -1.5) { b = bRewritten; emph = 2; }   // rewritten, recheck
                         else if (v < 0) { b = bBad; emph = 1; }      // problem area
                         else if (med > 0 && v < med * 0.25) b = bSlow; // notably slower than typical read speed
                         else b = bGood;
@@ -84,7 +84,7 @@ namespace NvmeDoctor
                     // Outlines are drawn only when cells are at least 5 px, otherwise the border
                     // would cover the fill.
                     if (emph > 0 && cell >= 5)
-                        g.DrawRectangle(emph == 2 ? penCur : (emph == 1 ? penSel : penRecent), x, y, cell - 2, cell - 2);
+                        g.DrawRectangle(emph == 2 ? penRewritten : (emph == 1 ? penProblem : penHead), x, y, cell - 2, cell - 2);
                 }
             }
 

@@ -1289,7 +1289,7 @@ namespace NvmeDoctor
                     foreach (ManagementObject o in s.Get())
                     {
                         // DriveLetter comes as a number; 0 means no letter.
-                        long dl = Storage.L(o, "DriveLetter");
+                        long dl = Storage.GetLong(o, "DriveLetter");
                         if (dl > 0) letters.Add(((char)dl).ToString());
                     }
                 }

@@ -99,9 +99,9 @@ internal class PartitionDialog : Form {
               new ObjectQuery("SELECT * FROM MSFT_Partition WHERE DiskNumber="+disk.Number))) {
                 foreach (ManagementObject p in q.Get()) {
                     n++;
-                    long num=Storage.L(p,"PartitionNumber");
-                    long letter=Storage.L(p,"DriveLetter");
-                    long size=Storage.L(p,"Size");
+                    long num=Storage.GetLong(p,"PartitionNumber");
+                    long letter=Storage.GetLong(p,"DriveLetter");
+                    long size=Storage.GetLong(p,"Size");
                     string type=PartType(p);
                     // An extended partition only holds the logical ones, which are counted themselves.
                     if (type!="Extended") used += Math.Max(0,size);
@@ -232,7 +232,7 @@ internal class PartitionDialog : Form {
             }
         } catch {}
         try {
-            long mbr=Storage.L(p,"MbrType");
+            long mbr=Storage.GetLong(p,"MbrType");
             switch (mbr) {
                 case -1: return "";
                 case 5: case 15: return "Extended";

@@ -40,7 +40,7 @@ namespace NvmeDoctor
         /// 0" or "&gt; 0" rather than catching. A char property (drive letter) converts to its
         /// character code, e.g. 'C' becomes 67.
         /// </summary>
-        public static long L(ManagementBaseObject o, string p)
+        public static long GetLong(ManagementBaseObject o, string p)
         {
             try { var v = o[p]; if (v == null) return -1; if (v is char) return (char)v; return Convert.ToInt64(v); }
             catch { return -1; }
@@ -57,20 +57,20 @@ namespace NvmeDoctor
                 foreach (ManagementObject o in s.Get())
                 {
                     var d = new DiskItem();
-                    // A missing Number becomes -1 through L, and the later sort puts such a disk
-                    // first.
-                    d.Number = (int)L(o, "Number");
+                    // A missing Number becomes -1 through GetLong, and the later sort puts such a
+                    // disk first.
+                    d.Number = (int)GetLong(o, "Number");
                     object fn = o["FriendlyName"];
                     d.Model = fn == null ? "Unknown" : fn.ToString().Trim();
-                    d.Size = L(o, "Size");
-                    d.Bus = BusName((int)L(o, "BusType"));
+                    d.Size = GetLong(o, "Size");
+                    d.Bus = BusName((int)GetLong(o, "BusType"));
                     // A disk counts as system when it holds either the system or the boot volume.
                     d.IsSystem = Convert.ToBoolean(o["IsSystem"]) || Convert.ToBoolean(o["IsBoot"]);
                     d.IsReadOnly = Convert.ToBoolean(o["IsReadOnly"]);
                     // Wrapped separately so a conversion failure leaves IsOffline false instead of
                     // dropping the whole disk.
                     try { d.IsOffline = Convert.ToBoolean(o["IsOffline"]); } catch { }
-                    d.HealthStatus = (int)L(o, "HealthStatus");
+                    d.HealthStatus = (int)GetLong(o, "HealthStatus");
                     list.Add(d);
                 }
             }
@@ -228,7 +228,7 @@ namespace NvmeDoctor
                 using (var s = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM MSFT_Partition WHERE DiskNumber=" + n)))
                     foreach (ManagementObject o in s.Get())
                     {
-                        long dl = L(o, "DriveLetter");
+                        long dl = GetLong(o, "DriveLetter");
                         if (dl > 0) res.Add(((char)dl).ToString());
                     }
             }
@@ -244,7 +244,7 @@ namespace NvmeDoctor
                 using (var s = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT PartitionStyle FROM MSFT_Disk WHERE Number=" + n)))
                     foreach (ManagementObject o in s.Get())
                     {
-                        long ps = L(o, "PartitionStyle");
+                        long ps = GetLong(o, "PartitionStyle");
                         return ps == 1 ? "MBR" : (ps == 2 ? "GPT" : "RAW/none");
                     }
             }
@@ -263,8 +263,8 @@ namespace NvmeDoctor
                     foreach (ManagementObject o in s.Get())
                     {
                         cnt++;
-                        long dl = L(o, "DriveLetter");
-                        long ds = L(o, "Size");
+                        long dl = GetLong(o, "DriveLetter");
+                        long ds = GetLong(o, "Size");
                         sb.Append((dl > 0 ? ((char)dl) + ":" : "(no letter)") + " " + (ds / 1000000L) + " MB; ");
                     }
                 if (cnt == 0) return "none (empty / unpartitioned)";
@@ -395,8 +395,8 @@ namespace NvmeDoctor
                     var c = page == null ? GetCounters(d.Number) : null;
                     if (c != null)
                     {
-                        long wear = L(c, "Wear"), temp = L(c, "Temperature"), hours = L(c, "PowerOnHours");
-                        long rerr = L(c, "ReadErrorsTotal"), werr = L(c, "WriteErrorsTotal"), runc = L(c, "ReadErrorsUncorrected");
+                        long wear = GetLong(c, "Wear"), temp = GetLong(c, "Temperature"), hours = GetLong(c, "PowerOnHours");
+                        long rerr = GetLong(c, "ReadErrorsTotal"), werr = GetLong(c, "WriteErrorsTotal"), runc = GetLong(c, "ReadErrorsUncorrected");
                         // HasSmart is set as soon as any main counter reads, so the "not readable"
                         // note is skipped.
                         if (wear >= 0 || temp >= 0 || hours >= 0 || rerr >= 0) h.HasSmart = true;

@@ -262,25 +262,25 @@ namespace NvmeDoctor
             // Default rate is the average over the whole run, used until a sample suits the window
             // rule.
             double rate = curPct / Math.Max(1.0, el);          // overall average %/s
-            double dur = el;                                   // "now"
-            if (pctSamples.Count > 0) dur = pctSamples[pctSamples.Count - 1][0];
+            double lastRise = el;                              // "now"
+            if (pctSamples.Count > 0) lastRise = pctSamples[pctSamples.Count - 1][0];
             // The first sample at most 120 s old and at least 10 s before the newest gives a rate
             // over roughly the last two minutes.
             for (int i = 0; i < pctSamples.Count; i++)
             {
                 var s = pctSamples[i];
-                if (el - s[0] <= 120.0 && dur - s[0] >= 10.0 && curPct > s[1])
-                { rate = (curPct - s[1]) / (dur - s[0]); break; }
+                if (el - s[0] <= 120.0 && lastRise - s[0] >= 10.0 && curPct > s[1])
+                { rate = (curPct - s[1]) / (lastRise - s[0]); break; }
             }
             // Exponential smoothing, 10% new weight, damps the label's swings; 0 means no rate
             // yet.
             smoothRate = smoothRate <= 0 ? rate : (smoothRate * 0.9 + rate * 0.1);
             // Seconds since the last rise in percent; time already spent in the current step is
             // subtracted from the estimate.
-            double mulTail = el - dur;
-            double remaining = (100 - curPct) / Math.Max(1e-6, smoothRate) - mulTail;
+            double sinceRise = el - lastRise;
+            double remaining = (100 - curPct) / Math.Max(1e-6, smoothRate) - sinceRise;
             // If we have been stuck since the last sample, stretch out instead of shrinking.
-            if (mulTail > 1.5 / Math.Max(1e-6, smoothRate)) remaining = (100 - curPct) * mulTail;
+            if (sinceRise > 1.5 / Math.Max(1e-6, smoothRate)) remaining = (100 - curPct) * sinceRise;
             // Never below 5% of the plain estimate, so the label does not read zero while work
             // remains.
             return Math.Max(remaining, (100 - curPct) / Math.Max(1e-6, smoothRate) * 0.05);

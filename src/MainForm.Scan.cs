@@ -152,10 +152,10 @@ namespace NvmeDoctor
 
             // 1. Identity - what the card REALLY is.
             Log("Step 1/5  Identity", Color.Navy);
-            int idn;
-            // GetInfo marks lines "!" for a warning and "!!" for a serious one; idn is the
+            int idSev;
+            // GetInfo marks lines "!" for a warning and "!!" for a serious one; idSev is the
             // identity severity, used in the verdict.
-            foreach (string line in Storage.GetInfo(d, out idn))
+            foreach (string line in Storage.GetInfo(d, out idSev))
             {
                 if (line.StartsWith("Model") || line.StartsWith("Vendor") || line.StartsWith("Namespace")
                     || line.StartsWith("Capacity") || line.StartsWith("!") || line.StartsWith("Windows model") || line.StartsWith("Partition"))
@@ -212,7 +212,7 @@ namespace NvmeDoctor
             string fault, fix, what; Color col = G; bool hasData = false;
             // Checks run in order and the first match gives the verdict; identity comes before
             // read-only, unreadable, bad flash and drops.
-            if (idn >= 2) { fault = "The card reports a false identity or size (fake / relabelled card, or enclosure problem)."; fix = "NO"; what = "Do not trust this card with real data. Run 'Capacity test' to confirm, then replace it with a genuine card."; col = B; hasData = true; }
+            if (idSev >= 2) { fault = "The card reports a false identity or size (fake / relabelled card, or enclosure problem)."; fix = "NO"; what = "Do not trust this card with real data. Run 'Capacity test' to confirm, then replace it with a genuine card."; col = B; hasData = true; }
             else if (d.IsReadOnly) { fault = "The card has locked itself read-only (write protection by the controller, usually end of life or failing controller). The software flag was cleared but it stays locked."; fix = "NO"; what = "1) Back up the data now (read still works).  2) Replace the card."; col = B; hasData = true; }
             else if (scan == "UNREADABLE") { fault = "The card cannot be read at all: dead controller, or a bad enclosure / cable / port."; fix = "MAYBE"; what = "Try another USB port, cable and enclosure (or a direct M.2 slot). If it still fails, the card is dead: replace it. Data cannot be recovered with this tool."; col = B; }
             else if (h.Level >= 2 || scan == "ERRORS") { fault = (scan == "ERRORS" ? "Bad sectors: parts of the flash memory are physically damaged and unreadable." : "The flash memory is worn out or failing (SMART reports critical health / media errors / low spare)."); fix = "NO (bad flash cannot be repaired by software)"; what = "1) Back up the data now, before it gets worse.  2) Replace the card."; col = B; hasData = true; }
@@ -509,7 +509,7 @@ namespace NvmeDoctor
             int found = 0, readErr = 0;
             bool stop = false;
             long nextFree = 0;                  // after a carved file, skip the area it covered
-            long lastMb = 0; var lsw = Stopwatch.StartNew();
+            long lastCellPos = 0; var cellWatch = Stopwatch.StartNew();
             try
             {
                 // Two handles: fsk reads the sequential 8 MiB windows and fsr, through RawReader,
@@ -612,10 +612,10 @@ namespace NvmeDoctor
                         // starts right after it.
                         pos += got;
                         // One map cell and speed reading per 256 MiB read, matching segN.
-                        if (pos - lastMb >= (256L << 20))
+                        if (pos - lastCellPos >= (256L << 20))
                         {
-                            double mbps = (pos - lastMb) / 1048576.0 / Math.Max(0.001, lsw.Elapsed.TotalSeconds);
-                            lastMb = pos; lsw.Restart();
+                            double mbps = (pos - lastCellPos) / 1048576.0 / Math.Max(0.001, cellWatch.Elapsed.TotalSeconds);
+                            lastCellPos = pos; cellWatch.Restart();
                             Msg("cell", "", Color.Black, d.Number, 0, mbps, segN, (int)(100.0 * pos / size));
                         }
                     }
@@ -644,11 +644,11 @@ namespace NvmeDoctor
 
         private void DoBackup(DiskItem d, WorkArgs a)
         {
-            foreach (string L in a.BackupLetters)
+            foreach (string letter in a.BackupLetters)
             {
                 if (worker.CancellationPending) return;
-                string src = L + ":\\";
-                string dst = Path.Combine(a.BackupDest, "Card" + d.Number + "_" + L);
+                string src = letter + ":\\";
+                string dst = Path.Combine(a.BackupDest, "Card" + d.Number + "_" + letter);
                 Log("Backing up " + src + " -> " + dst + " ...", Color.Black);
                 // The root's backslash is doubled, or it would escape the closing quote.
                 var psi = new ProcessStartInfo("robocopy.exe",
@@ -1084,9 +1084,9 @@ namespace NvmeDoctor
             var badPositions = new List<string>();
             int errors = 0;
             string result;
-            ScanMetrics M = new ScanMetrics();
+            ScanMetrics metrics = new ScanMetrics();
             // Set before scanning, so even a failed scan replaces the metrics of the last one.
-            lastScan = M;
+            lastScan = metrics;
             double worstWindow = 0;   // slowest single window, in seconds
             try
             {
@@ -1127,7 +1127,7 @@ namespace NvmeDoctor
                                 if (errors < 20)
                                     Log("  PROBLEM at " + (((start + read) / 1073741824.0).ToString("0.00")) + " GB: read error (outlined on the Surface map).", Color.Firebrick);
                                 if (badPositions.Count < 10) badPositions.Add(((start + read) / 1073741824.0).ToString("0.00") + " GB");
-                                if (M.ErrGb.Count < 300) M.ErrGb.Add((start + read) / 1073741824.0);
+                                if (metrics.ErrGb.Count < 300) metrics.ErrGb.Add((start + read) / 1073741824.0);
                                 // After a read error the whole request, up to 1 MiB, is skipped.
                                 read += want;
                                 try { fs.Seek(start + read, SeekOrigin.Begin); }
@@ -1154,9 +1154,8 @@ namespace NvmeDoctor
             {
                 Log("Cannot read the card: " + ex.Message, Color.Firebrick);
                 Row(d.Number, 6, "UNREADABLE", Color.FromArgb(200, 30, 30));
-                M.Unreadable = true; M.Error = ex.Message; M.Result = "UNREADABLE";
-                result = "UNREADABLE";
-                return result;
+                metrics.Unreadable = true; metrics.Error = ex.Message; metrics.Result = "UNREADABLE";
+                return "UNREADABLE";
             }
 
             if (worker.CancellationPending)
@@ -1171,7 +1170,7 @@ namespace NvmeDoctor
             {
                 Row(d.Number, 6, "UNREADABLE", Color.FromArgb(200, 30, 30));
                 Log("No data could be read.", Color.Firebrick);
-                M.Unreadable = true; M.Result = "UNREADABLE";
+                metrics.Unreadable = true; metrics.Result = "UNREADABLE";
                 return "UNREADABLE";
             }
             ok.Sort();
@@ -1181,8 +1180,8 @@ namespace NvmeDoctor
             // Slow means under a quarter of the median: at a 2000 MB/s median, below 500 MB/s.
             int slow = ok.FindAll(delegate (double x) { return x < median * 0.25; }).Count;
 
-            M.Median = median; M.Min = min; M.Slow = slow; M.Errors = errors; M.Blocks = ok.Count;
-            M.MaxBlockSec = worstWindow;
+            metrics.Median = median; metrics.Min = min; metrics.Slow = slow; metrics.Errors = errors; metrics.Blocks = ok.Count;
+            metrics.MaxBlockSec = worstWindow;
             Log(string.Format("  Blocks: {0}  Median: {1:N0} MB/s  Min: {2:N0} MB/s  Slow blocks: {3}", ok.Count, median, min, slow), Color.Black);
             // Errors come before slowness, so a card with both reports ERRORS.
             if (errors > 0)
@@ -1204,7 +1203,7 @@ namespace NvmeDoctor
                 result = "CLEAN";
                 Row(d.Number, 6, result, Color.FromArgb(30, 130, 50));
             }
-            M.Result = result;
+            metrics.Result = result;
             return result;
         }
 
@@ -1297,11 +1296,11 @@ namespace NvmeDoctor
             catch (Exception ex) { Log("Cannot list volumes: " + ex.Message, Color.Firebrick); return; }
 
             if (letters.Count == 0) { Log("No lettered volumes on this disk (nothing to TRIM).", Color.DimGray); return; }
-            foreach (string L in letters)
+            foreach (string letter in letters)
             {
-                Log("TRIM " + L + ": ...", Color.Black);
+                Log("TRIM " + letter + ": ...", Color.Black);
                 // defrag /L runs retrim on the volume.
-                var psi = new ProcessStartInfo("defrag.exe", L + ": /L");
+                var psi = new ProcessStartInfo("defrag.exe", letter + ": /L");
                 psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
                 using (var p = Process.Start(psi))
                 {

@@ -127,8 +127,8 @@ internal class PartitionDialog : Form {
         if (lv.Items.Count==0) {
             // The diskpart result replaces both the used bytes and the partition count only when
             // it found something; otherwise the WMI values (possibly zero) stay.
-            long ex2=ReloadViaDiskpart();
-            if (ex2>0) { used=ex2; n=lv.Items.Count; }
+            long diskpartUsed=ReloadViaDiskpart();
+            if (diskpartUsed>0) { used=diskpartUsed; n=lv.Items.Count; }
         }
 
         style=Storage.PartStyle(disk.Number);
@@ -189,9 +189,9 @@ internal class PartitionDialog : Form {
             }
             // letters and filesystems come from "detail partition"
             if (nums.Count==0) return 0;
-            StringBuilder v=new StringBuilder("select disk "+disk.Number+"\r\n");
-            foreach (int num2 in nums) v.Append("select partition "+num2+"\r\ndetail partition\r\n");
-            string r=Diskpart(v.ToString());
+            StringBuilder details=new StringBuilder("select disk "+disk.Number+"\r\n");
+            foreach (int num in nums) details.Append("select partition "+num+"\r\ndetail partition\r\n");
+            string r=Diskpart(details.ToString());
             // Holds the partition whose detail block is being read; a volume line before any
             // "Partition N" header is ignored.
             int part=-1;

@@ -117,10 +117,10 @@ class FsRecoverer {
 
     byte[] ReadBig(long off, long len, long cap) {
         if (len <= 0 || len > cap) return null;
-        byte[] r0 = new byte[len]; long p = 0;
+        byte[] buf = new byte[len]; long p = 0;
         // Stops at a short read; the rest of the buffer stays zero.
-        while (p < len) { int n = (int)Math.Min(8 * 1024 * 1024, len - p); byte[] d = r.ReadAt(off + p, n); if (d == null) return null; Array.Copy(d, 0, r0, p, d.Length); p += d.Length; if (d.Length < n) break; }
-        return r0;
+        while (p < len) { int n = (int)Math.Min(8 * 1024 * 1024, len - p); byte[] d = r.ReadAt(off + p, n); if (d == null) return null; Array.Copy(d, 0, buf, p, d.Length); p += d.Length; if (d.Length < n) break; }
+        return buf;
     }
 
     /// <summary>Recognises an NTFS / exFAT / FAT32 boot sector; returns null for anything else (incl. FAT12/16).</summary>
@@ -140,15 +140,15 @@ class FsRecoverer {
         try {
             byte[] h = r.ReadAt(512, 512);
             if (h != null && Asc(h, 0, 8) == "EFI PART") {
-                long ea0 = U64(h, 72); int ne0 = (int)U32(h, 80), sz0 = (int)U32(h, 84);
+                long entryLba = U64(h, 72); int entryCount = (int)U32(h, 80), entrySize = (int)U32(h, 84);
                 // The GPT header gives the entry array LBA, count and entry size; the count is
                 // capped at 256 to bound the read.
-                byte[] ea = (ne0 > 0 && ne0 <= 256 && sz0 >= 128) ? r.ReadAt(ea0 * 512, ne0 * sz0) : null;
-                if (ea != null) for (int i = 0; i < ne0 && (i + 1) * sz0 <= ea.Length; i++) {
+                byte[] entries = (entryCount > 0 && entryCount <= 256 && entrySize >= 128) ? r.ReadAt(entryLba * 512, entryCount * entrySize) : null;
+                if (entries != null) for (int i = 0; i < entryCount && (i + 1) * entrySize <= entries.Length; i++) {
                     // A zero type GUID in the first 16 bytes marks an unused entry; the start LBA
                     // is at offset 32.
-                    bool empty = true; for (int k = 0; k < 16; k++) if (ea[i * sz0 + k] != 0) { empty = false; break; }
-                    if (!empty) add((long)U64(ea, i * sz0 + 32) * 512);
+                    bool empty = true; for (int k = 0; k < 16; k++) if (entries[i * entrySize + k] != 0) { empty = false; break; }
+                    if (!empty) add(U64(entries, i * entrySize + 32) * 512);
                 }
             }
         } catch { }
@@ -167,13 +167,13 @@ class FsRecoverer {
 
         // Safety net: a sweep for boot-sector signatures. This is what lets the tool find a volume on a
         // card whose partition table is gone or wrong.
-        for (long p0 = 1024L * 1024; p0 < Math.Min(diskSize, 8589934592L); p0 += 1024 * 1024) {
+        for (long pos = 1024L * 1024; pos < Math.Min(diskSize, 8589934592L); pos += 1024 * 1024) {
             if (cancelled()) break;
-            try { if (FsType(r.ReadAt(p0, 512)) != null) add(p0); } catch { }
+            try { if (FsType(r.ReadAt(pos, 512)) != null) add(pos); } catch { }
         }
         List<long> found = new List<long>();
         // Every candidate is checked again so only offsets with a known boot sector are returned.
-        foreach (long o0 in offs) try { if (FsType(r.ReadAt(o0, 512)) != null) found.Add(o0); } catch { }
+        foreach (long off in offs) try { if (FsType(r.ReadAt(off, 512)) != null) found.Add(off); } catch { }
         found.Sort();
         return found;
     }
@@ -350,9 +350,9 @@ class FsRecoverer {
         c.Vol = vol; c.Tag = tag;
         long bytesPerSec = 1L << bps;
         c.ClusterBytes = bytesPerSec << spc;
-        c.FatOff = vol + ((long)U32(bs, 80)) * bytesPerSec;
-        long fatLen = (long)U32(bs, 84) * bytesPerSec;
-        c.HeapOff = vol + ((long)U32(bs, 88)) * bytesPerSec;
+        c.FatOff = vol + U32(bs, 80) * bytesPerSec;
+        long fatLen = U32(bs, 84) * bytesPerSec;
+        c.HeapOff = vol + U32(bs, 88) * bytesPerSec;
         c.Clusters = U32(bs, 92);
         long root = U32(bs, 96);
         // Only (Clusters+2)*4 bytes of FAT are needed, so a FAT length field larger than that does
@@ -515,8 +515,8 @@ class FsRecoverer {
         return runs;
     }
 
-    static void ParseRecord(byte[] rec, NtfsCtx c, out Ent best, out int bestNs, DataInfo data, bool wantData) {
-        best = null; bestNs = 9;
+    static void ParseRecord(byte[] rec, NtfsCtx c, out Ent best, out int bestScore, DataInfo data, bool wantData) {
+        best = null; bestScore = 9;
         int off = U16(rec, 20);
         int used = (int)Math.Min(U32(rec, 24), rec.Length);
         int guard = 0;
@@ -538,13 +538,13 @@ class FsRecoverer {
                         // (e.g. the DOS 8.3 name, 2) scores 2, so a long name always replaces a
                         // short one found earlier.
                         int score = ns == 1 || ns == 3 ? 0 : ns == 0 ? 1 : 2;   // prefer Win32 name, then POSIX
-                        if (score < bestNs) {
-                            bestNs = score;
+                        if (score < bestScore) {
+                            bestScore = score;
                             Ent ee = new Ent();
                             // The parent reference holds the record number in its low 48 bits; the
                             // top 16 bits are a sequence number and are masked off so it matches
                             // the index keys.
-                            ee.Parent = ((long)U64(rec, co) & 0xFFFFFFFFFFFFL);
+                            ee.Parent = U64(rec, co) & 0xFFFFFFFFFFFFL;
                             ee.Name = Encoding.Unicode.GetString(rec, co + 66, nl * 2);
                             ee.Dir = (U16(rec, 22) & 0x02) != 0;   // directory flag of the record
                             best = ee;
@@ -608,11 +608,10 @@ class FsRecoverer {
         // e.g. -10 (0xF6) gives 1024.
         c.RecSize = cpr > 0 ? cpr * c.ClusterBytes : (1L << (-cpr));
         if (c.RecSize < 512 || c.RecSize > 65536) { log("  NTFS record size invalid - skipped.", 1); return; }
-        byte[] mftRec0 = r.ReadAt(vol + mftLcn * c.ClusterBytes, (int)c.RecSize);
-        if (mftRec0 == null || !Fixup(mftRec0)) { log("  The $MFT record is damaged; the file index cannot be read. Use carving instead.", 1); return; }
-        Ent ign; int ignn;
+        byte[] mftRecord = r.ReadAt(vol + mftLcn * c.ClusterBytes, (int)c.RecSize);
+        if (mftRecord == null || !Fixup(mftRecord)) { log("  The $MFT record is damaged; the file index cannot be read. Use carving instead.", 1); return; }
         DataInfo di = new DataInfo();
-        ParseRecord(mftRec0, c, out ign, out ignn, di, true);
+        ParseRecord(mftRecord, c, out _, out _, di, true);
         if (!di.Found || di.Runs == null || di.Runs.Count == 0) { log("  Could not locate the MFT extents.", 1); return; }
         c.MftRuns = di.Runs;
         c.RecCount = di.Size / c.RecSize;
@@ -624,7 +623,7 @@ class FsRecoverer {
             byte[] recB = ReadMft(c, 6 * c.RecSize, (int)c.RecSize);
             if (recB != null && Fixup(recB)) {
                 DataInfo db = new DataInfo();
-                ParseRecord(recB, c, out ign, out ignn, db, true);
+                ParseRecord(recB, c, out _, out _, db, true);
                 if (db.Found && db.Runs != null && db.Size > 0 && db.Size < 512L * 1024 * 1024) {
                     byte[] bm = new byte[db.Size]; long o = 0;
                     foreach (long[] rn in db.Runs) {
@@ -642,10 +641,10 @@ class FsRecoverer {
         // ---- pass 1: index every record (parent + name), so full paths can be built ----
         Dictionary<long, Ent> idx = new Dictionary<long, Ent>();
         const long batch = 1024;
-        for (long b0 = 0; b0 < c.RecCount; b0 += batch) {
+        for (long first = 0; first < c.RecCount; first += batch) {
             if (cancelled()) return;
-            int cnt = (int)Math.Min(batch, c.RecCount - b0);
-            byte[] data = ReadMft(c, b0 * c.RecSize, (int)(cnt * c.RecSize));
+            int cnt = (int)Math.Min(batch, c.RecCount - first);
+            byte[] data = ReadMft(c, first * c.RecSize, (int)(cnt * c.RecSize));
             if (data == null) continue;
             for (int i = 0; i < cnt && (i + 1) * c.RecSize <= data.Length; i++) {
                 byte[] rec = new byte[c.RecSize];
@@ -653,40 +652,40 @@ class FsRecoverer {
                 // A nonzero base-record reference marks an extension record of another file; those
                 // carry no own name and are left out of the index.
                 if (!Fixup(rec) || U64(rec, 32) != 0) continue;
-                DataInfo d2 = new DataInfo();
-                Ent e; int ns;
-                ParseRecord(rec, c, out e, out ns, d2, false);
-                if (e != null) idx[b0 + i] = e;
+                DataInfo fileData = new DataInfo();
+                Ent e;
+                ParseRecord(rec, c, out e, out _, fileData, false);
+                if (e != null) idx[first + i] = e;
             }
         }
         log("  Read " + idx.Count + " file index entries.", 0);
 
         // ---- pass 2: recover ----
-        for (long b0 = 0; b0 < c.RecCount; b0 += batch) {
+        for (long first = 0; first < c.RecCount; first += batch) {
             if (cancelled()) return;
-            int cnt = (int)Math.Min(batch, c.RecCount - b0);
-            byte[] data = ReadMft(c, b0 * c.RecSize, (int)(cnt * c.RecSize));
+            int cnt = (int)Math.Min(batch, c.RecCount - first);
+            byte[] data = ReadMft(c, first * c.RecSize, (int)(cnt * c.RecSize));
             if (data == null) continue;
             for (int i = 0; i < cnt && (i + 1) * c.RecSize <= data.Length; i++) {
-                long rn0 = b0 + i;
+                long recNo = first + i;
                 // Records below 24 are reserved for file system metadata and are never written
                 // out.
-                if (rn0 < 24) continue;                  // reserved system records ($MFT itself included)
+                if (recNo < 24) continue;                  // reserved system records ($MFT itself included)
                 byte[] rec = new byte[c.RecSize];
                 Array.Copy(data, i * c.RecSize, rec, 0, (int)c.RecSize);
                 if (!Fixup(rec) || U64(rec, 32) != 0) continue;
-                ushort flags = (ushort)U16(rec, 22);
+                int flags = U16(rec, 22);
                 if ((flags & 0x02) != 0) continue;       // directory record
                 // Header flag bit 0 is "in use"; a record without it belongs to a deleted file.
                 bool deleted = (flags & 0x01) == 0;
                 if (deletedOnly && !deleted) continue;
-                DataInfo d2 = new DataInfo();
-                Ent e; int ns;
-                ParseRecord(rec, c, out e, out ns, d2, true);
-                if (e == null || !d2.Found) continue;
-                if (d2.AttrList) { Skipped++; continue; }                  // file spread over several records
-                if (d2.Compressed || d2.Encrypted) { Skipped++; continue; } // raw compressed/encrypted streams are not usable
-                if (!d2.Resident && d2.Runs == null) { Skipped++; continue; }
+                DataInfo fileData = new DataInfo();
+                Ent e;
+                ParseRecord(rec, c, out e, out _, fileData, true);
+                if (e == null || !fileData.Found) continue;
+                if (fileData.AttrList) { Skipped++; continue; }                  // file spread over several records
+                if (fileData.Compressed || fileData.Encrypted) { Skipped++; continue; } // raw compressed/encrypted streams are not usable
+                if (!fileData.Resident && fileData.Runs == null) { Skipped++; continue; }
                 // Names starting with "$" are metadata files and are skipped without being
                 // counted.
                 if (e.Name.StartsWith("$")) continue;
@@ -704,23 +703,23 @@ class FsRecoverer {
                     par = pe.Parent;
                 }
                 if (orphan) path.Insert(0, "_orphans");
-                string outPath = OutPath(c.Tag, deleted, path, e.Name, rn0);
-                if (d2.Resident) {
+                string outPath = OutPath(c.Tag, deleted, path, e.Name, recNo);
+                if (fileData.Resident) {
                     // Resident data lives inside the record itself, so no cluster check is needed
                     // and it is written directly.
-                    try { Directory.CreateDirectory(Path.GetDirectoryName(outPath)); File.WriteAllBytes(Unique(outPath), d2.Content ?? new byte[0]); Saved++; }
+                    try { Directory.CreateDirectory(Path.GetDirectoryName(outPath)); File.WriteAllBytes(Unique(outPath), fileData.Content ?? new byte[0]); Saved++; }
                     catch { Failed++; }
                     continue;
                 }
                 if (deleted && c.Bitmap != null) {
                     bool clash = false;
-                    foreach (long[] rn in d2.Runs) {
+                    foreach (long[] rn in fileData.Runs) {
                         if (rn[0] < 0) continue;
                         // Runs hold absolute byte offsets, so they are turned back into volume
                         // cluster numbers to test bits in $Bitmap; sparse runs (-1) use no
                         // clusters.
-                        long cl0 = (rn[0] - c.Vol) / c.ClusterBytes, cn0 = (rn[1] / c.ClusterBytes);
-                        for (long cl = cl0; cl < cl0 + cn0 && !clash; cl++) {
+                        long firstCl = (rn[0] - c.Vol) / c.ClusterBytes, clCount = rn[1] / c.ClusterBytes;
+                        for (long cl = firstCl; cl < firstCl + clCount && !clash; cl++) {
                             long bb = cl >> 3;
                             // Bit n of $Bitmap is cluster n; a set bit means the cluster now
                             // belongs to something else. Clusters past the bitmap's end count as
@@ -731,7 +730,7 @@ class FsRecoverer {
                     }
                     if (clash) { Overwritten++; continue; }
                 }
-                WriteRuns(d2.Runs, d2.Size, outPath);
+                WriteRuns(fileData.Runs, fileData.Size, outPath);
             }
         }
     }

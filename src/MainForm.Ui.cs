@@ -42,19 +42,19 @@ namespace NvmeDoctor
             head.Paint += delegate (object s, PaintEventArgs e)
             { using (Pen p = new Pen(Theme.Border)) e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1); };
 
-            var head2 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 0, 20, 0), BackColor = Theme.Header };
-            head2.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 74));
-            head2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            head2.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            head2.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            var headGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 0, 20, 0), BackColor = Theme.Header };
+            headGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 74));
+            headGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            headGrid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            headGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             var logo = new PictureBox { Image = LoadImage("nvmedoctor-logo.png"), SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(56, 56), Anchor = AnchorStyles.Left };
 
             var titles = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Anchor = AnchorStyles.Left, BackColor = Theme.Header };
-            var t1 = new Label { Text = "NVMe Doctor", ForeColor = Theme.Fg, Font = new Font("Segoe UI Semibold", 18), AutoSize = true, Margin = new Padding(0) };
-            var t2 = new Label { Text = "Diagnostics, recovery and repair for M.2 / NVMe / SATA SSD cards   |   System disk: read-only checks only",
-                                  ForeColor = Theme.Muted, Font = Theme.Ui(9), AutoSize = true, Margin = new Padding(2, 0, 0, 0) };
-            titles.Controls.Add(t1); titles.Controls.Add(t2);
+            var title = new Label { Text = "NVMe Doctor", ForeColor = Theme.Fg, Font = new Font("Segoe UI Semibold", 18), AutoSize = true, Margin = new Padding(0) };
+            var subtitle = new Label { Text = "Diagnostics, recovery and repair for M.2 / NVMe / SATA SSD cards   |   System disk: read-only checks only",
+                                       ForeColor = Theme.Muted, Font = Theme.Ui(9), AutoSize = true, Margin = new Padding(2, 0, 0, 0) };
+            titles.Controls.Add(title); titles.Controls.Add(subtitle);
 
             // Read once; the badge and the status text both depend on it and are not refreshed
             // later.
@@ -64,8 +64,8 @@ namespace NvmeDoctor
                 BackColor = isAdmin ? Color.FromArgb(20, 83, 45) : Color.FromArgb(69, 10, 10),
                 ForeColor = isAdmin ? Theme.Green : Theme.RedText,
                 Anchor = AnchorStyles.Right };
-            head2.Controls.Add(logo, 0, 0);
-            head2.Controls.Add(titles, 1, 0);
+            headGrid.Controls.Add(logo, 0, 0);
+            headGrid.Controls.Add(titles, 1, 0);
 
             // Pro / Lite indicator (click opens the activation window).
             licChip = new Label { AutoSize = true, Padding = new Padding(10, 4, 10, 4), Font = Theme.UiBold(8),
@@ -76,8 +76,8 @@ namespace NvmeDoctor
             var headRight = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Anchor = AnchorStyles.Right, BackColor = Theme.Header };
             headRight.Controls.Add(licChip);
             headRight.Controls.Add(badge);
-            head2.Controls.Add(headRight, 2, 0);
-            head.Controls.Add(head2);
+            headGrid.Controls.Add(headRight, 2, 0);
+            head.Controls.Add(headGrid);
 
             // ---- Action area: black tool buttons, grouped by function ------------------
             bDiag    = Mk("Diagnose Card", BtnKind.Primary, "Full automatic diagnosis: identity, health, scan, history and a plain verdict.", delegate { Start(Mode.Diagnose, false); });

@@ -618,12 +618,12 @@ namespace NvmeDoctor
     // A message from the worker thread to the UI thread.
     internal class UiMsg
     {
-        public string Kind;    // update | done | progress | info | health
+        public string Kind;    // log | row | pct | reset | mark | cell
         public string Text;
         public Color Color = Color.Black;
-        public int Disk;     // which disk tab an info / health message belongs to
-        public int Col;      // 0 or 1 for combined test workers, -1 for single tests
-        public double Speed; // MB/s for a scan progress message, 0 if not measured
-        public int Total;    // number of parallel test workers for this run
+        public int Disk;     // which disk a row or map message belongs to
+        public int Col;      // the list column of a row message, the map cell of a mark message
+        public double Speed; // MB/s of a map cell; -1 a problem area, -2 one rewritten
+        public int Total;    // the map's cell count for reset, mark and cell messages
     }
 }
